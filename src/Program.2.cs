@@ -204,7 +204,7 @@ static class Tests {
 }
 
 sealed class ForceFeedbackDevice {
-    public Guid InstanceGuid; public Guid ProductGuid; public string Name; public bool ConstantForce;
+    public Guid InstanceGuid; public Guid ProductGuid; public string Name; public bool ConstantForce; public Guid ForceFeedbackDriver;
     /// <summary>
     /// Names shorter than 3 characters fall back to a product label. The first 8 hex digits of the
     /// instance GUID keep two identical devices apart.
@@ -213,10 +213,10 @@ sealed class ForceFeedbackDevice {
 }
 
 static class DirectInputProbe {
-    const uint Version=0x0800, AttachedOnly=1;
+    internal const uint Version=0x0800; const uint AttachedOnly=1;
     const uint ForceFeedbackFlag=0x00000100;
     const uint ConstantForceEffect=0x00000001;
-    static readonly Guid IID_DirectInput8A=new Guid("BF798031-483A-4DA2-AA99-5D64ED369700");
+    internal static readonly Guid IID_DirectInput8A=new Guid("BF798031-483A-4DA2-AA99-5D64ED369700");
     [StructLayout(LayoutKind.Sequential,Pack=4)]
     struct DeviceCaps { public uint Size,Flags,DeviceType,Axes,Buttons,Povs,ForceFeedbackSamplePeriod,ForceFeedbackMinTimeResolution,FirmwareRevision,HardwareRevision,ForceFeedbackDriverVersion; }
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -226,11 +226,11 @@ static class DirectInputProbe {
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     delegate int GetCapabilitiesFn(IntPtr self, ref DeviceCaps caps);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-    delegate int CreateDeviceFn(IntPtr self, ref Guid instance, out IntPtr device, IntPtr outer);
+    internal delegate int CreateDeviceFn(IntPtr self, ref Guid instance, out IntPtr device, IntPtr outer);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     delegate int EnumDevicesFn(IntPtr self, uint deviceType, EnumDevicesCallback callback, IntPtr context, uint flags);
     [DllImport("dinput8.dll", CallingConvention=CallingConvention.StdCall)]
-    static extern int DirectInput8Create(IntPtr instance, uint version, ref Guid iid, out IntPtr directInput, IntPtr outer);
+    internal static extern int DirectInput8Create(IntPtr instance, uint version, ref Guid iid, out IntPtr directInput, IntPtr outer);
     public static List<ForceFeedbackDevice> EnumerateForceFeedbackDevices() {
         var result=new List<ForceFeedbackDevice>();
         IntPtr di=IntPtr.Zero; Guid iid=IID_DirectInput8A;
@@ -245,8 +245,9 @@ static class DirectInputProbe {
                 IntPtr device=IntPtr.Zero;
                 try{
                     // Offsets follow the ANSI DirectInput device-instance record: size at 0,
-                    // instance GUID at 4, product GUID at 20 and the instance name at 40. The ANSI
-                    // interface is requested, so the name is read as ANSI.
+                    // instance GUID at 4, product GUID at 20, the instance name at 40 and the
+                    // force-feedback driver GUID at 560. The ANSI interface is requested, so the
+                    // name is read as ANSI.
                     Guid instance=(Guid)Marshal.PtrToStructure(IntPtr.Add(instancePtr,4),typeof(Guid));
                     Guid product=(Guid)Marshal.PtrToStructure(IntPtr.Add(instancePtr,20),typeof(Guid));
                     int open=create(di,ref instance,out device,IntPtr.Zero);
@@ -277,7 +278,7 @@ static class DirectInputProbe {
                     if(er>=0 && constant){
                         string n=Marshal.PtrToStringAnsi(IntPtr.Add(instancePtr,40));
                         if(String.IsNullOrWhiteSpace(n))n=product.ToString();
-                        result.Add(new ForceFeedbackDevice{InstanceGuid=instance,ProductGuid=product,Name=n,ConstantForce=true});
+                        result.Add(new ForceFeedbackDevice{InstanceGuid=instance,ProductGuid=product,Name=n,ConstantForce=true,ForceFeedbackDriver=(Guid)Marshal.PtrToStructure(IntPtr.Add(instancePtr,560),typeof(Guid))});
                     }
                     // Every path returns 1, so one bad device never stops the scan. The finally
                     // block releases an opened device even on early returns.
@@ -296,7 +297,7 @@ static class DirectInputProbe {
     /// The first pointer-sized field of a COM object is its vtable, and each slot is one pointer
     /// wide.
     /// </summary>
-    static IntPtr Method(IntPtr comObject,int slot) {
+    internal static IntPtr Method(IntPtr comObject,int slot) {
         IntPtr vtable=Marshal.ReadIntPtr(comObject);
         return Marshal.ReadIntPtr(vtable,slot*IntPtr.Size);
     }
@@ -341,7 +342,7 @@ static class DirectInputProbe {
         }finally{ Marshal.Release(di); }
         return result;
     }
-    static IntPtr ProcessInstance(){ return Marshal.GetHINSTANCE(typeof(DirectInputProbe).Module); }
+    internal static IntPtr ProcessInstance(){ return Marshal.GetHINSTANCE(typeof(DirectInputProbe).Module); }
 }
 
 static class ForceFeedbackOutput {

@@ -471,7 +471,7 @@ namespace RVWheel
             // Device state is refreshed before the start snapshot that later serves as center and
             // released position.
             devices.Update();
-            int[] start = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, device.Axes), i => SDL.SDL_JoystickGetAxis(device.Handle, i)));
+            int[] start = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, device.Axes), i => (int)SDL.SDL_JoystickGetAxis(device.Handle, i)));
             capture = new CaptureState { Row = row, DeviceKey = device.Key, Start = start, Low = (int[])start.Clone(), High = (int[])start.Clone() };
         }
 
@@ -547,9 +547,9 @@ namespace RVWheel
             return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(System.Linq.Enumerable.Range(0, d.Buttons), i => SDL.SDL_JoystickGetButton(d.Handle, i) != 0));
         }
 
-        private int[] Axes(Device d) { return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, d.Axes), i => SDL.SDL_JoystickGetAxis(d.Handle, i))); }
+        private int[] Axes(Device d) { return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, d.Axes), i => (int)SDL.SDL_JoystickGetAxis(d.Handle, i))); }
 
-        private int[] Hats(Device d) { return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, d.Hats), i => SDL.SDL_JoystickGetHat(d.Handle, i))); }
+        private int[] Hats(Device d) { return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, d.Hats), i => (int)SDL.SDL_JoystickGetHat(d.Handle, i))); }
 
         private void StartPositionCapture(AxisRow row)
         {
