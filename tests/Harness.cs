@@ -103,7 +103,7 @@ public abstract class Harness : IDisposable
     protected void StartGame()
     {
         game = Process.Start(new ProcessStartInfo(Path.Combine(Stubs, "Ride-Win64-Shipping"), "\"" + Root.TrimEnd('/') + "\"") { UseShellExecute = false });
-        Until(() => Line()[3] == "1" || File.Exists(Path.Combine(Root, "ffb-output.txt")));
+        Until(() => File.Exists(Path.Combine(Root, "ffb-output.txt")));
     }
 
     protected void StopGame() { game.Kill(); game.WaitForExit(); }
