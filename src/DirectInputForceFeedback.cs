@@ -58,9 +58,7 @@ sealed class DirectInputForceFeedback : IDisposable {
     }
 
     void Open(Guid instance,IntPtr window) {
-        IntPtr di; Guid iid=DirectInputProbe.IID_DirectInput8A;
-        int hr=DirectInputProbe.DirectInput8Create(DirectInputProbe.ProcessInstance(),DirectInputProbe.Version,ref iid,out di,IntPtr.Zero);
-        if(hr<0||di==IntPtr.Zero) throw new InvalidOperationException("DirectInput8Create failed: 0x"+hr.ToString("X8"));
+        IntPtr di=DirectInputProbe.CreateDirectInput();
         try{ Check("CreateDevice",Fn<DirectInputProbe.CreateDeviceFn>(di,3)(di,ref instance,out device,IntPtr.Zero)); }
         finally{ Marshal.Release(di); }
         open=instance;

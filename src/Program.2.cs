@@ -213,10 +213,10 @@ sealed class ForceFeedbackDevice {
 }
 
 static class DirectInputProbe {
-    internal const uint Version=0x0800; const uint AttachedOnly=1;
+    const uint Version=0x0800, AttachedOnly=1;
     const uint ForceFeedbackFlag=0x00000100;
     const uint ConstantForceEffect=0x00000001;
-    internal static readonly Guid IID_DirectInput8A=new Guid("BF798031-483A-4DA2-AA99-5D64ED369700");
+    static readonly Guid IID_DirectInput8A=new Guid("BF798031-483A-4DA2-AA99-5D64ED369700");
     [StructLayout(LayoutKind.Sequential,Pack=4)]
     struct DeviceCaps { public uint Size,Flags,DeviceType,Axes,Buttons,Povs,ForceFeedbackSamplePeriod,ForceFeedbackMinTimeResolution,FirmwareRevision,HardwareRevision,ForceFeedbackDriverVersion; }
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -230,12 +230,10 @@ static class DirectInputProbe {
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     delegate int EnumDevicesFn(IntPtr self, uint deviceType, EnumDevicesCallback callback, IntPtr context, uint flags);
     [DllImport("dinput8.dll", CallingConvention=CallingConvention.StdCall)]
-    internal static extern int DirectInput8Create(IntPtr instance, uint version, ref Guid iid, out IntPtr directInput, IntPtr outer);
+    static extern int DirectInput8Create(IntPtr instance, uint version, ref Guid iid, out IntPtr directInput, IntPtr outer);
     public static List<ForceFeedbackDevice> EnumerateForceFeedbackDevices() {
         var result=new List<ForceFeedbackDevice>();
-        IntPtr di=IntPtr.Zero; Guid iid=IID_DirectInput8A;
-        int hr=DirectInput8Create(ProcessInstance(),Version,ref iid,out di,IntPtr.Zero);
-        if(hr<0||di==IntPtr.Zero) throw new InvalidOperationException("DirectInput8Create failed: 0x"+hr.ToString("X8"));
+        IntPtr di=CreateDirectInput();
         try{
             // Slots 0 to 2 are IUnknown. On IDirectInput8, slot 3 is CreateDevice and slot 4 is
             // EnumDevices.
@@ -294,6 +292,15 @@ static class DirectInputProbe {
         return result.GroupBy(d=>d.InstanceGuid).Select(g=>g.First()).ToList();
     }
     /// <summary>
+    /// Creates the ANSI DirectInput 8 interface; the caller releases it.
+    /// </summary>
+    internal static IntPtr CreateDirectInput() {
+        IntPtr di=IntPtr.Zero; Guid iid=IID_DirectInput8A;
+        int hr=DirectInput8Create(ProcessInstance(),Version,ref iid,out di,IntPtr.Zero);
+        if(hr<0||di==IntPtr.Zero) throw new InvalidOperationException("DirectInput8Create failed: 0x"+hr.ToString("X8"));
+        return di;
+    }
+    /// <summary>
     /// The first pointer-sized field of a COM object is its vtable, and each slot is one pointer
     /// wide.
     /// </summary>
@@ -303,9 +310,7 @@ static class DirectInputProbe {
     }
     public static IList<string> ReadAttachedDevices() {
         List<string> result=new List<string>();
-        IntPtr di=IntPtr.Zero; Guid iid=IID_DirectInput8A;
-        int hr=DirectInput8Create(ProcessInstance(),Version,ref iid,out di,IntPtr.Zero);
-        if(hr<0||di==IntPtr.Zero) throw new InvalidOperationException("DirectInput8Create failed: 0x"+hr.ToString("X8"));
+        IntPtr di=CreateDirectInput();
         try{
             var create=(CreateDeviceFn)Marshal.GetDelegateForFunctionPointer(Method(di,3),typeof(CreateDeviceFn));
             var enumDevices=(EnumDevicesFn)Marshal.GetDelegateForFunctionPointer(Method(di,4),typeof(EnumDevicesFn));
@@ -342,7 +347,7 @@ static class DirectInputProbe {
         }finally{ Marshal.Release(di); }
         return result;
     }
-    internal static IntPtr ProcessInstance(){ return Marshal.GetHINSTANCE(typeof(DirectInputProbe).Module); }
+    static IntPtr ProcessInstance(){ return Marshal.GetHINSTANCE(typeof(DirectInputProbe).Module); }
 }
 
 static class ForceFeedbackOutput {

@@ -93,6 +93,12 @@ static void set_force(Device *d, int started, int magnitude) {
     write_forces();
 }
 
+/* Starts or stops a device's force, keeping its magnitude. */
+static void set_started(Device *d, int started) {
+    Force *force = force_of(d);
+    set_force(d, started, force ? force->magnitude : 0);
+}
+
 static HRESULT not_implemented(void) { return E_NOTIMPL; }
 static HRESULT query_interface(Object *self, const GUID *iid, void **out) { (void)self; (void)iid; *out = NULL; return E_NOINTERFACE; }
 static uint32_t add_ref(Object *self) { return ++self->refs; }
@@ -124,14 +130,12 @@ static HRESULT set_parameters(EffectObject *self, const Effect *p, uint32_t flag
 
 static HRESULT start(EffectObject *self, uint32_t iterations, uint32_t flags) {
     (void)iterations; (void)flags;
-    Force *force = force_of(self->device);
-    set_force(self->device, 1, force ? force->magnitude : 0);
+    set_started(self->device, 1);
     return OK;
 }
 
 static HRESULT stop(EffectObject *self) {
-    Force *force = force_of(self->device);
-    set_force(self->device, 0, force ? force->magnitude : 0);
+    set_started(self->device, 0);
     return OK;
 }
 
@@ -142,8 +146,7 @@ static void *effect_vtable[13] = {query_interface, add_ref, effect_release, not_
 static HRESULT unacquire(Device *self) {
     if (!self->acquired) return NOEFFECT;
     self->acquired = 0;
-    Force *force = force_of(self);
-    if (force) set_force(self, 0, force->magnitude);
+    if (force_of(self)) set_started(self, 0);
     return OK;
 }
 
