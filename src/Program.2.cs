@@ -216,7 +216,7 @@ static class DirectInputProbe {
     const uint Version=0x0800, AttachedOnly=1;
     const uint ForceFeedbackFlag=0x00000100;
     const uint ConstantForceEffect=0x00000001;
-    static readonly Guid IID_DirectInput8A=new Guid("BF798031-483A-4DA2-AA99-5D64ED369700");
+    static readonly Guid IID_DirectInput8A=new Guid("BF798030-483A-4DA2-AA99-5D64ED369700");
     [StructLayout(LayoutKind.Sequential,Pack=4)]
     struct DeviceCaps { public uint Size,Flags,DeviceType,Axes,Buttons,Povs,ForceFeedbackSamplePeriod,ForceFeedbackMinTimeResolution,FirmwareRevision,HardwareRevision,ForceFeedbackDriverVersion; }
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]

@@ -1,8 +1,8 @@
-/* Stand-in for dinput8.dll (DirectInput 8, ANSI): DirectInput8Create and, slot by slot, the COM
-   objects that the program calls, over the devices of the file named by RVWHEEL_DEVICES. Each line
-   is an attached device; ffb pid or other reports force feedback and the constant-force effect. It
-   refuses what DirectInput refuses in the calls it serves, and writes each device's force, started
-   or stopped with its magnitude, to the device file's path plus ".force". */
+/* Stand-in for dinput8.dll (DirectInput 8, ANSI or wide as the caller asks): DirectInput8Create
+   and, slot by slot, the COM objects that the program calls, over the devices of the file named by
+   RVWHEEL_DEVICES. Each line is an attached device; ffb pid or other reports force feedback and the
+   constant-force effect. It refuses what DirectInput refuses in the calls it serves, and writes each
+   device's force, started or stopped with its magnitude, to the device file's path plus ".force". */
 #include "devices.h"
 #include <stdint.h>
 #include <stdio.h>
@@ -20,11 +20,12 @@ typedef struct { uint32_t data1; uint16_t data2, data3; uint8_t data4[8]; } GUID
 #define DIERR_DEVICENOTREG ((HRESULT)0x80040154)
 #define DIERR_NOTEXCLUSIVEACQUIRED ((HRESULT)0x80040205)
 #define DIERR_UNSUPPORTED E_NOTIMPL
-#define DIDEVICEINSTANCE_SIZE 580
-#define DIEFFECTINFO_SIZE 292
+#define NAME_CHARS 260
 
 static const GUID ConstantForce = {0x13541C20, 0x8E33, 0x11D0, {0x9A, 0xD0, 0x00, 0xA0, 0xC9, 0xA0, 0x6E, 0x35}};
 static const GUID HidPidDriver = {0xEEC6993A, 0xB3FD, 0x11D2, {0xA9, 0x16, 0x00, 0xC0, 0x4F, 0xB9, 0x86, 0x38}};
+static const GUID DirectInput8A = {0xBF798030, 0x483A, 0x4DA2, {0xAA, 0x99, 0x5D, 0x64, 0xED, 0x36, 0x97, 0x00}};
+static const GUID DirectInput8W = {0xBF798031, 0x483A, 0x4DA2, {0xAA, 0x99, 0x5D, 0x64, 0xED, 0x36, 0x97, 0x00}};
 static const GUID OtherDriver = {0x0F0F0F0F, 0, 0, {'O', 'T', 'H', 'E', 'R', 'D', 'R', 'V'}};
 
 typedef struct { uint32_t size, object_size, flags, data_size, objects; void *formats; } DataFormat;
@@ -38,8 +39,8 @@ typedef struct {
 typedef struct { uint32_t size, flags, type, axes, buttons, povs, rest[5]; } Caps;
 typedef int (*EnumCallback)(const void *record, void *context);
 
-typedef struct { void **vtable; int refs; } Object;
-typedef struct { void **vtable; int refs; rvw_device device; GUID instance; int format, exclusive, acquired; } Device;
+typedef struct { void **vtable; int refs; int wide; } Object;
+typedef struct { void **vtable; int refs; int wide; rvw_device device; GUID instance; int format, exclusive, acquired; } Device;
 typedef struct { void **vtable; int refs; Device *device; } EffectObject;
 
 /* Each device's force, by instance GUID. */
@@ -57,6 +58,13 @@ static GUID instance_of(const rvw_device *d) {
 static GUID product_of(const rvw_device *d) {
     GUID g = {d->product << 16 | d->vendor, 0, 0, {0, 0, 'P', 'I', 'D', 'V', 'I', 'D'}};
     return g;
+}
+
+/* Writes a name of NAME_CHARS characters, ANSI or UTF-16 (device file names are ASCII), and returns
+   the offset after it. */
+static int put_name(unsigned char *record, int offset, const char *name, int wide) {
+    for (int i = 0; name[i] && i < NAME_CHARS - 1; i++) record[offset + (wide ? 2 * i : i)] = (unsigned char)name[i];
+    return offset + (wide ? 2 : 1) * NAME_CHARS;
 }
 
 static void write_forces(void) {
@@ -142,7 +150,7 @@ static HRESULT stop(EffectObject *self) {
 static void *effect_vtable[13] = {query_interface, add_ref, effect_release, not_implemented, not_implemented,
     not_implemented, set_parameters, start, stop, not_implemented, not_implemented, not_implemented, not_implemented};
 
-/* IDirectInputDevice8A */
+/* IDirectInputDevice8A and 8W */
 static HRESULT unacquire(Device *self) {
     if (!self->acquired) return NOEFFECT;
     self->acquired = 0;
@@ -203,11 +211,10 @@ static HRESULT create_effect(Device *self, const GUID *type, const Effect *p, Ef
 }
 
 static HRESULT enum_effects(Device *self, EnumCallback callback, void *context, uint32_t type) {
-    unsigned char info[DIEFFECTINFO_SIZE] = {0};
-    uint32_t size = sizeof info, constant = 0x1;
+    unsigned char info[32 + 2 * NAME_CHARS] = {0};
+    uint32_t size = put_name(info, 32, "Constant Force", self->wide), constant = 0x1;
     if (!strcmp(self->device.ffb, "none") || (type != 0 && (type & 0xFF) != constant)) return OK;
     memcpy(info, &size, 4); memcpy(info + 4, &ConstantForce, 16); memcpy(info + 20, &constant, 4);
-    strcpy((char *)info + 32, "Constant Force");
     callback(info, context);
     return OK;
 }
@@ -218,7 +225,7 @@ static void *device_vtable[32] = {query_interface, add_ref, device_release, get_
     create_effect, enum_effects, not_implemented, not_implemented, not_implemented, not_implemented, not_implemented,
     not_implemented, not_implemented, not_implemented, not_implemented, not_implemented, not_implemented, not_implemented};
 
-/* IDirectInput8A */
+/* IDirectInput8A and 8W */
 static uint32_t release(Object *self) {
     if (--self->refs > 0) return self->refs;
     free(self);
@@ -228,13 +235,13 @@ static uint32_t release(Object *self) {
 static HRESULT create_device(Object *self, const GUID *instance, Device **out, void *outer) {
     rvw_device devices[RVW_MAX_DEVICES];
     int n = rvw_read_devices(devices, RVW_MAX_DEVICES);
-    (void)self; (void)outer;
+    (void)outer;
     *out = NULL;
     for (int i = 0; i < n; i++) {
         GUID g = instance_of(&devices[i]);
         if (memcmp(&g, instance, sizeof g)) continue;
         Device *d = calloc(1, sizeof *d);
-        d->vtable = device_vtable; d->refs = 1; d->device = devices[i]; d->instance = g;
+        d->vtable = device_vtable; d->refs = 1; d->wide = self->wide; d->device = devices[i]; d->instance = g;
         *out = d;
         return OK;
     }
@@ -244,17 +251,16 @@ static HRESULT create_device(Object *self, const GUID *instance, Device **out, v
 static HRESULT enum_devices(Object *self, uint32_t type, EnumCallback callback, void *context, uint32_t flags) {
     rvw_device devices[RVW_MAX_DEVICES];
     int n = rvw_read_devices(devices, RVW_MAX_DEVICES);
-    (void)self; (void)type; (void)flags;
+    (void)type; (void)flags;
     for (int i = 0; i < n; i++) {
-        unsigned char record[DIDEVICEINSTANCE_SIZE] = {0};
-        uint32_t size = sizeof record, device_type = 0x0116;
+        unsigned char record[56 + 4 * NAME_CHARS] = {0};
+        uint32_t size = 56 + (self->wide ? 4 : 2) * NAME_CHARS, device_type = 0x0116;
+        int driver_offset = put_name(record, put_name(record, 40, devices[i].name, self->wide), devices[i].name, self->wide);
         GUID instance = instance_of(&devices[i]), product = product_of(&devices[i]);
         const GUID *driver = !strcmp(devices[i].ffb, "pid") ? &HidPidDriver : !strcmp(devices[i].ffb, "other") ? &OtherDriver : NULL;
         memcpy(record, &size, 4); memcpy(record + 4, &instance, 16); memcpy(record + 20, &product, 16);
         memcpy(record + 36, &device_type, 4);
-        snprintf((char *)record + 40, 260, "%s", devices[i].name);
-        snprintf((char *)record + 300, 260, "%s", devices[i].name);
-        if (driver) memcpy(record + 560, driver, 16);
+        if (driver) memcpy(record + driver_offset, driver, 16);
         if (!callback(record, context)) break;
     }
     return OK;
@@ -264,11 +270,12 @@ static void *directinput_vtable[11] = {query_interface, add_ref, release, create
     not_implemented, not_implemented, not_implemented, not_implemented, not_implemented, not_implemented};
 
 HRESULT DirectInput8Create(void *instance, uint32_t version, const GUID *iid, Object **out, void *outer) {
-    (void)instance; (void)iid; (void)outer;
+    (void)instance; (void)outer;
     *out = NULL;
     if (version != 0x0800) return DIERR_INVALIDPARAM;
+    if (memcmp(iid, &DirectInput8A, sizeof(GUID)) && memcmp(iid, &DirectInput8W, sizeof(GUID))) return E_NOINTERFACE;
     Object *di = calloc(1, sizeof *di);
-    di->vtable = directinput_vtable; di->refs = 1;
+    di->vtable = directinput_vtable; di->refs = 1; di->wide = !memcmp(iid, &DirectInput8W, sizeof(GUID));
     *out = di;
     return OK;
 }
