@@ -254,8 +254,9 @@ static HRESULT enum_devices(Object *self, uint32_t type, EnumCallback callback, 
     (void)type; (void)flags;
     for (int i = 0; i < n; i++) {
         unsigned char record[56 + 4 * NAME_CHARS] = {0};
-        uint32_t size = 56 + (self->wide ? 4 : 2) * NAME_CHARS, device_type = 0x0116;
         int driver_offset = put_name(record, put_name(record, 40, devices[i].name, self->wide), devices[i].name, self->wide);
+        /* The driver GUID is followed by the two 16-bit usage words that end the record. */
+        uint32_t size = driver_offset + 20, device_type = 0x0116;
         GUID instance = instance_of(&devices[i]), product = product_of(&devices[i]);
         const GUID *driver = !strcmp(devices[i].ffb, "pid") ? &HidPidDriver : !strcmp(devices[i].ffb, "other") ? &OtherDriver : NULL;
         memcpy(record, &size, 4); memcpy(record + 4, &instance, 16); memcpy(record + 20, &product, 16);

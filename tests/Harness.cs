@@ -93,6 +93,10 @@ public abstract class Harness : IDisposable
     }
     internal static void Choose(AxisRow row, string device) => row.DeviceBox.SelectedItem = row.DeviceBox.Items.OfType<Device>().First(d => d.Name == device);
 
+    /// <summary>
+    /// Writes a profile.json whose steering is the device with the given key.
+    /// </summary>
+    protected static void WriteSteeringProfile(string key) => File.WriteAllText(Path.Combine(Root, "profile.json"), "{\"Version\":4,\"Steering\":{\"DeviceKey\":\"" + key + "\"},\"Throttle\":{},\"Brake\":{},\"Handbrake\":{}}");
     protected static string Read(string name) => File.Exists(Path.Combine(Root, name)) ? File.ReadAllText(Path.Combine(Root, name)) : "";
     /// <summary>
     /// The fields of the last RVW6 line: 3 live, 4-8 the outputs, 9 engine presses, 10 gear.

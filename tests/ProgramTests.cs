@@ -35,7 +35,7 @@ public class ProgramTests : Harness
         Assert.Equal("HID PID capability probe: no steering device chosen in profile.json", lines[13]);
         Assert.Equal("Devices: 3", lines[14]);
 
-        File.WriteAllText(Path.Combine(Root, "profile.json"), "{\"Version\":4,\"Steering\":{\"DeviceKey\":\"" + lines[1].Trim() + "\"},\"Throttle\":{},\"Brake\":{},\"Handbrake\":{}}");
+        WriteSteeringProfile(lines[1].Trim());
         Assert.Contains("HID PID capability probe: steering VID 1209 PID 5701 (Test Wheel) uses the HID PID class driver\nDevices: 3", Run("--devices"));
     }
 }

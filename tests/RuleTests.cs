@@ -16,9 +16,9 @@ public class RuleTests : Harness
         string wheel, pedals;
         using (var devices = new Devices()) { wheel = devices.Items[0].Key; pedals = devices.Items[1].Key; }
         WheelForce = "other"; Move();
-        File.WriteAllText(profile, "{\"Version\":4,\"Steering\":{\"DeviceKey\":\"" + wheel + "\"},\"Throttle\":{},\"Brake\":{},\"Handbrake\":{}}");
+        WriteSteeringProfile(wheel);
         Assert.StartsWith("HID PID capability probe: steering VID 1209 PID 5701 (Test Wheel) uses another force-feedback driver {", HidPidProbe.ReadSelectedSteeringDevice(profile));
-        File.WriteAllText(profile, "{\"Version\":4,\"Steering\":{\"DeviceKey\":\"" + pedals + "\"},\"Throttle\":{},\"Brake\":{},\"Handbrake\":{}}");
+        WriteSteeringProfile(pedals);
         Assert.Equal("HID PID capability probe: DirectInput lists no force-feedback device for steering VID 1209 PID 5702", HidPidProbe.ReadSelectedSteeringDevice(profile));
     }
 
@@ -38,7 +38,6 @@ public class RuleTests : Harness
         Assert.Contains(pedals + " started -3000 Test Pedals\n", Force());
         output.Update(window, pedals, false, 1);
         Assert.Contains(pedals + " stopped", Force());
-        output.Dispose();
     }
 
     [Fact]
