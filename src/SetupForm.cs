@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Windows.Forms;
@@ -17,12 +19,12 @@ namespace RVWheel
         private PositionCapture positionCapture;
         private AxisRow buttonCapture;
         private DateTime buttonDeadline;
-        private readonly System.Collections.Generic.HashSet<string> buttonBaseline = new System.Collections.Generic.HashSet<string>();
+        private readonly HashSet<string> buttonBaseline = new HashSet<string>();
         private readonly Devices devices;
         private Profile profile;
-        private readonly System.Collections.Generic.List<AxisRow> rows = new System.Collections.Generic.List<AxisRow>();
-        private readonly System.Collections.Generic.List<AxisRow> gearRows = new System.Collections.Generic.List<AxisRow>();
-        private readonly System.Collections.Generic.List<AxisRow> actionRows = new System.Collections.Generic.List<AxisRow>();
+        private readonly List<AxisRow> rows = new List<AxisRow>();
+        private readonly List<AxisRow> gearRows = new List<AxisRow>();
+        private readonly List<AxisRow> actionRows = new List<AxisRow>();
         /// <summary>
         /// Cumulative press counts, indexed like ActionCatalog.Names and sent on every line.
         /// </summary>
@@ -62,7 +64,7 @@ namespace RVWheel
         private bool loading;
         private bool loadingForceFeedbackDevices;
         private bool engineHeld;
-        private System.Collections.Generic.List<ForceFeedbackDevice> forceFeedbackDevices = new System.Collections.Generic.List<ForceFeedbackDevice>();
+        private List<ForceFeedbackDevice> forceFeedbackDevices = new List<ForceFeedbackDevice>();
         private readonly Stopwatch forceStatusRefresh = Stopwatch.StartNew();
         private string lastForceStatus = "";
         private string notice = "";
@@ -289,7 +291,7 @@ namespace RVWheel
                 using (FileStream input = File.OpenRead(path))
                 {
                     Profile loaded = (Profile)new DataContractJsonSerializer(typeof(Profile)).ReadObject(input);
-                    if (loaded.Version < 2 || loaded.Version > 4 || System.Linq.Enumerable.Any(loaded.All, x => x == null)) throw new Exception("Unsupported profile");
+                    if (loaded.Version < 2 || loaded.Version > 4 || loaded.All.Any(x => x == null)) throw new Exception("Unsupported profile");
                     return loaded;
                 }
             }
@@ -471,7 +473,7 @@ namespace RVWheel
             // Device state is refreshed before the start snapshot that later serves as center and
             // released position.
             devices.Update();
-            int[] start = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, device.Axes), i => (int)SDL.SDL_JoystickGetAxis(device.Handle, i)));
+            int[] start = Enumerable.Range(0, device.Axes).Select(i => (int)SDL.SDL_JoystickGetAxis(device.Handle, i)).ToArray();
             capture = new CaptureState { Row = row, DeviceKey = device.Key, Start = start, Low = (int[])start.Clone(), High = (int[])start.Clone() };
         }
 
@@ -492,7 +494,7 @@ namespace RVWheel
             if (state.Clock.ElapsedMilliseconds < 8000) return;
             capture = null;
             int axis = Calibration.ChooseAxis(state.Low, state.High, state.Start, state.Row.Steering);
-            string trace = string.Join("\n", System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, state.Low.Length), i => "Axis " + i + ": start=" + state.Start[i] + " min=" + state.Low[i] + " max=" + state.High[i]));
+            string trace = string.Join("\n", Enumerable.Range(0, state.Low.Length).Select(i => "Axis " + i + ": start=" + state.Start[i] + " min=" + state.Low[i] + " max=" + state.High[i]));
             // Rewritten after every capture, including failed ones. A write error here reaches the
             // catch in TickInput, which turns input off.
             File.WriteAllText(Path.Combine(root, "last-calibration.txt"), state.Row.Name + "\n" + trace + "\nSelected=" + axis);
@@ -544,12 +546,12 @@ namespace RVWheel
 
         private int[] DownButtons(Device d)
         {
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(System.Linq.Enumerable.Range(0, d.Buttons), i => SDL.SDL_JoystickGetButton(d.Handle, i) != 0));
+            return Enumerable.Range(0, d.Buttons).Where(i => SDL.SDL_JoystickGetButton(d.Handle, i) != 0).ToArray();
         }
 
-        private int[] Axes(Device d) { return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, d.Axes), i => (int)SDL.SDL_JoystickGetAxis(d.Handle, i))); }
+        private int[] Axes(Device d) { return Enumerable.Range(0, d.Axes).Select(i => (int)SDL.SDL_JoystickGetAxis(d.Handle, i)).ToArray(); }
 
-        private int[] Hats(Device d) { return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, d.Hats), i => (int)SDL.SDL_JoystickGetHat(d.Handle, i))); }
+        private int[] Hats(Device d) { return Enumerable.Range(0, d.Hats).Select(i => (int)SDL.SDL_JoystickGetHat(d.Handle, i)).ToArray(); }
 
         private void StartPositionCapture(AxisRow row)
         {
@@ -578,12 +580,12 @@ namespace RVWheel
             int[] axes = Axes(d), buttons = DownButtons(d), hats = Hats(d);
             // The sampling window restarts whenever the set of held buttons or hat values changes,
             // so a saved pattern's buttons and hats were constant for the whole window.
-            if (c.Low == null || !System.Linq.Enumerable.SequenceEqual(c.Buttons, buttons) || !System.Linq.Enumerable.SequenceEqual(c.Hats, hats)) { c.Low = (int[])axes.Clone(); c.High = (int[])axes.Clone(); c.Buttons = buttons; c.Hats = hats; c.Stable = DateTime.UtcNow; }
+            if (c.Low == null || !c.Buttons.SequenceEqual(buttons) || !c.Hats.SequenceEqual(hats)) { c.Low = (int[])axes.Clone(); c.High = (int[])axes.Clone(); c.Buttons = buttons; c.Hats = hats; c.Stable = DateTime.UtcNow; }
             for (int i = 0; i < axes.Length; i++) { c.Low[i] = Math.Min(c.Low[i], axes[i]); c.High[i] = Math.Max(c.High[i], axes[i]); }
             // If any axis spreads more than 64 counts, Low is cleared so the next tick restarts
             // the window and its Stable time. A shifter that is still moving therefore never
             // saves.
-            if (System.Linq.Enumerable.Any(System.Linq.Enumerable.Range(0, axes.Length), i => c.High[i] - c.Low[i] > 64)) { c.Low = null; return; }
+            if (Enumerable.Range(0, axes.Length).Any(i => c.High[i] - c.Low[i] > 64)) { c.Low = null; return; }
             c.Row.Live.Text = "HOLD " + c.Row.Name + " | axes=" + string.Join(",", axes) + " buttons=" + string.Join(",", buttons);
             // A pattern is saved only after 600 ms with the same buttons and hats and a spread
             // within limits.
@@ -592,8 +594,8 @@ namespace RVWheel
             // Each gear position is stored as the midpoint of every axis, with a tolerance of
             // three times the observed spread and at least 4. For example, low 100 and high 110
             // give a center of 105 and a tolerance of 30.
-            b.PatternAxes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, axes.Length), i => (c.Low[i] + c.High[i]) / 2));
-            b.PatternTolerance = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, axes.Length), i => Math.Max(4, (c.High[i] - c.Low[i]) * 3)));
+            b.PatternAxes = Enumerable.Range(0, axes.Length).Select(i => (c.Low[i] + c.High[i]) / 2).ToArray();
+            b.PatternTolerance = Enumerable.Range(0, axes.Length).Select(i => Math.Max(4, (c.High[i] - c.Low[i]) * 3)).ToArray();
             b.PatternButtons = buttons;
             b.PatternHats = hats;
             b.PositionPattern = true;
@@ -638,9 +640,9 @@ namespace RVWheel
         private int ReadGear(out string warning)
         {
             warning = "";
-            var assigned = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(gearRows, r => !string.IsNullOrEmpty(r.Binding.DeviceKey)));
+            var assigned = gearRows.Where(r => !string.IsNullOrEmpty(r.Binding.DeviceKey)).ToList();
             if (assigned.Count == 0) return -99;
-            System.Collections.Generic.List<int> activeGears = new System.Collections.Generic.List<int>();
+            List<int> activeGears = new List<int>();
             for (int i = 0; i < gearRows.Count; i++)
             {
                 AxisRow row = gearRows[i];
@@ -653,7 +655,7 @@ namespace RVWheel
                 {
                     // Collects every button used by any captured pattern on the same shifter
                     // device.
-                    int[] known = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.SelectMany(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(gearRows, r => r.Binding), x => x.DeviceKey == b.DeviceKey && x.PositionPattern && x.PatternButtons != null), x => x.PatternButtons)));
+                    int[] known = gearRows.Select(r => r.Binding).Where(x => x.DeviceKey == b.DeviceKey && x.PositionPattern && x.PatternButtons != null).SelectMany(x => x.PatternButtons).Distinct().ToArray();
                     active = GearPattern.Matches(b, Axes(d), DownButtons(d), known, Hats(d));
                     row.Live.Text = (active ? "ENGAGED" : "Saved position") + " | axes=[" + string.Join(",", b.PatternAxes ?? new int[0]) + "] POV=[" + string.Join(",", b.PatternHats ?? new int[0]) + "] buttons=[" + string.Join(",", b.PatternButtons ?? new int[0]) + "]";
                     if (d.Hats > 0 && b.PatternHats == null) row.Live.Text = "Position predates POV support — missing POV data";
@@ -662,7 +664,7 @@ namespace RVWheel
                 {
                     // Two button-only rows on the same button cannot be told apart, so neither of
                     // them counts as engaged.
-                    bool shared = System.Linq.Enumerable.Any(gearRows, r => r != row && !r.Binding.PositionPattern && r.Binding.DeviceKey == b.DeviceKey && r.Binding.Axis == b.Axis);
+                    bool shared = gearRows.Any(r => r != row && !r.Binding.PositionPattern && r.Binding.DeviceKey == b.DeviceKey && r.Binding.Axis == b.Axis);
                     active = !shared && SDL.SDL_JoystickGetButton(d.Handle, b.Axis) != 0;
                     row.Live.Text = shared ? "Shared button-only mapping: capture full position" : "Legacy button " + b.Axis + (active ? " ENGAGED" : "");
                     if (shared && SDL.SDL_JoystickGetButton(d.Handle, b.Axis) != 0) warning = "Shared shifter buttons need full position patterns";
@@ -717,7 +719,7 @@ namespace RVWheel
         private void RefreshChoices()
         {
             loading = true;
-            foreach (AxisRow row in System.Linq.Enumerable.Concat(System.Linq.Enumerable.Concat(rows, gearRows), actionRows))
+            foreach (AxisRow row in rows.Concat(gearRows).Concat(actionRows))
             {
                 row.DeviceBox.Items.Clear();
                 row.DeviceBox.Items.Add("Unassigned");
@@ -739,7 +741,7 @@ namespace RVWheel
             loadingForceFeedbackDevices = true;
             forceFeedbackDevice.Items.Clear();
             foreach (ForceFeedbackDevice d in forceFeedbackDevices) forceFeedbackDevice.Items.Add(d);
-            ForceFeedbackDevice selected = System.Linq.Enumerable.FirstOrDefault(forceFeedbackDevices, d => d.InstanceGuid.ToString("D").Equals(saved, StringComparison.OrdinalIgnoreCase));
+            ForceFeedbackDevice selected = forceFeedbackDevices.FirstOrDefault(d => d.InstanceGuid.ToString("D").Equals(saved, StringComparison.OrdinalIgnoreCase));
             if (selected != null) forceFeedbackDevice.SelectedItem = selected;
             else if (string.IsNullOrEmpty(saved) && autoSelectSingle && forceFeedbackDevices.Count == 1) { selected = forceFeedbackDevices[0]; forceFeedbackDevice.SelectedItem = selected; }
             else forceFeedbackDevice.SelectedIndex = -1;
@@ -766,7 +768,7 @@ namespace RVWheel
                         RefreshChoices();
                     }
                     ReadGameStatus();
-                    gearSignals.Text = string.Join(" | ", System.Linq.Enumerable.Select(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(gearRows, r => devices.Resolve(r.Binding.DeviceKey)), d => d != null)), d => d.Name + "\nLIVE axes=[" + string.Join(",", Axes(d)) + "] POV=[" + string.Join(",", Hats(d)) + "] buttons=[" + string.Join(",", DownButtons(d)) + "]"));
+                    gearSignals.Text = string.Join(" | ", gearRows.Select(r => devices.Resolve(r.Binding.DeviceKey)).Where(d => d != null).Distinct().Select(d => d.Name + "\nLIVE axes=[" + string.Join(",", Axes(d)) + "] POV=[" + string.Join(",", Hats(d)) + "] buttons=[" + string.Join(",", DownButtons(d)) + "]"));
                     try { Bridge.Write(Path.Combine(root, "shifter-signals.txt"), gearSignals.Text); } catch (IOException) { }
                     refresh.Restart();
                 }
@@ -775,7 +777,7 @@ namespace RVWheel
                 bool criticalAttached = false;
                 bool activity = false;
                 double[] output = new double[5];
-                System.Collections.Generic.List<string> warnings = new System.Collections.Generic.List<string>();
+                List<string> warnings = new List<string>();
                 bool engineRaw = false;
                 // Captures run after the device update, so they see this tick's state.
                 UpdateCapture();
@@ -893,7 +895,7 @@ namespace RVWheel
                 if (positionCapture != null) positionCapture.Row.Live.Text = "CAPTURING " + positionCapture.Row.Name + " — hold position; axes=" + string.Join(",", Axes(devices.Resolve(positionCapture.Key)));
                 // Overrides every other status text while writes keep failing.
                 if (writeFailures >= 20) status.Text = "Input transport busy — retrying. The game will release stale input.";
-                buttons.Text = "Pressed buttons: " + string.Join(" | ", System.Linq.Enumerable.Select(devices.Items, d => d.Name + ": " + string.Join(",", System.Linq.Enumerable.Where(System.Linq.Enumerable.Range(0, d.Buttons), b => SDL.SDL_JoystickGetButton(d.Handle, b) != 0))));
+                buttons.Text = "Pressed buttons: " + string.Join(" | ", devices.Items.Select(d => d.Name + ": " + string.Join(",", Enumerable.Range(0, d.Buttons).Where(b => SDL.SDL_JoystickGetButton(d.Handle, b) != 0))));
             }
             catch (Exception ex)
             {
