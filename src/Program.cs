@@ -192,8 +192,8 @@ static class Tests {
         if (!GearPattern.Matches(pattern,new[]{-32765,-32768},new[]{7,9},new[]{7,8},null)) throw new Exception("Noise or unrelated button broke position recognition");
         // Two row buttons held at once is a conflict and must not match.
         if (GearPattern.Matches(pattern,new[]{-32768,-32768},new[]{7,8},new[]{7,8},null)) throw new Exception("Conflicting row signals accepted");
-        Binding povs=new Binding{PositionPattern=true,PatternAxes=new[]{0},PatternTolerance=new[]{4},PatternButtons=new[]{0,7}};
-        if (GearPattern.Matches(povs,new[]{0},new[]{1,7},new[]{0,1,7},null)) throw new Exception("Different button chords merged");
+        Binding chords=new Binding{PositionPattern=true,PatternAxes=new[]{0},PatternTolerance=new[]{4},PatternButtons=new[]{0,7}};
+        if (GearPattern.Matches(chords,new[]{0},new[]{1,7},new[]{0,1,7},null)) throw new Exception("Different button chords merged");
         Binding denseRow=new Binding{PositionPattern=true,PatternAxes=new[]{0,0},PatternTolerance=new[]{4,4},PatternButtons=new[]{7},PatternHats=new[]{8}};
         if (!GearPattern.Matches(denseRow,new[]{0,0},new[]{7},new[]{7,8},new[]{8})) throw new Exception("POV gear not recognized");
         // A hat reading other than the stored one must reject the gear even when the axes and
@@ -285,8 +285,8 @@ static class DirectInputProbe {
             };
             // Device class 0 means every class, and AttachedOnly skips devices that are installed
             // but unplugged.
-            int hr2=enumDevices(di,0,callback,IntPtr.Zero,AttachedOnly); GC.KeepAlive(callback);
-            if(hr2<0) throw new InvalidOperationException("DirectInput EnumDevices failed: 0x"+hr2.ToString("X8"));
+            int hr=enumDevices(di,0,callback,IntPtr.Zero,AttachedOnly); GC.KeepAlive(callback);
+            if(hr<0) throw new InvalidOperationException("DirectInput EnumDevices failed: 0x"+hr.ToString("X8"));
         }finally{ Marshal.Release(di); }
         // A device reported twice is kept once, by instance GUID.
         return result.GroupBy(d=>d.InstanceGuid).Select(g=>g.First()).ToList();
@@ -342,8 +342,8 @@ static class DirectInputProbe {
                 }catch(Exception ex){result.Add("DirectInput device query error: "+ex.GetType().Name+": "+ex.Message);return 1;}
                 finally{if(device!=IntPtr.Zero)Marshal.Release(device);}
             };
-            int hr2=enumDevices(di,0,callback,IntPtr.Zero,AttachedOnly); GC.KeepAlive(callback);
-            if(hr2<0) throw new InvalidOperationException("DirectInput EnumDevices failed: 0x"+hr2.ToString("X8"));
+            int hr=enumDevices(di,0,callback,IntPtr.Zero,AttachedOnly); GC.KeepAlive(callback);
+            if(hr<0) throw new InvalidOperationException("DirectInput EnumDevices failed: 0x"+hr.ToString("X8"));
         }finally{ Marshal.Release(di); }
         return result;
     }

@@ -841,7 +841,7 @@ namespace RVWheel
                 bool active = mask != 0 || criticalAttached || gear != -99;
                 // Input counts as live only when enabled, something usable is bound, no
                 // calibration, bind or position capture is running, and the game has focus.
-                bool focused = enabled.Checked && active && capture == null && buttonCapture == null && positionCapture == null && GameFocused();
+                bool inputActive = enabled.Checked && active && capture == null && buttonCapture == null && positionCapture == null && GameFocused();
                 double forceTorque = 0;
                 bool forceSampleFresh = false;
                 // Any read failure leaves the torque at 0 and marked stale.
@@ -849,44 +849,44 @@ namespace RVWheel
                 // Physical force is requested only when output, model and a nonzero strength are
                 // all on, input is live and the torque sample is fresh. Update is still called
                 // every tick with false otherwise.
-                string forceDeviceStatus = forceOutput.Update(Handle, profile.ForceFeedbackDeviceInstance, profile.ForceFeedbackOutputEnabled && profile.ForceFeedbackEnabled && profile.ForceFeedbackStrength > 0 && focused ? forceSampleFresh : false, forceTorque);
+                string forceDeviceStatus = forceOutput.Update(Handle, profile.ForceFeedbackDeviceInstance, profile.ForceFeedbackOutputEnabled && profile.ForceFeedbackEnabled && profile.ForceFeedbackStrength > 0 && inputActive ? forceSampleFresh : false, forceTorque);
                 forceFeedbackStatus.Text = !profile.ForceFeedbackEnabled ? "Force feedback model off" : !profile.ForceFeedbackOutputEnabled ? "Model ready; physical output off" : string.IsNullOrEmpty(profile.ForceFeedbackDeviceInstance) ? "Choose a DirectInput force feedback device" : forceDeviceStatus;
                 // A status line is written whenever the text changes, and otherwise at least every
                 // 250 ms.
                 if (forceFeedbackStatus.Text != lastForceStatus || forceStatusRefresh.ElapsedMilliseconds >= 250)
                 {
-                    string line = DateTime.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture) + " output=" + profile.ForceFeedbackOutputEnabled + " model=" + profile.ForceFeedbackEnabled + " strength=" + profile.ForceFeedbackStrength + " focused=" + GameFocused() + " inputActive=" + focused + " sampleFresh=" + forceSampleFresh + " torque=" + forceTorque.ToString("F6", System.Globalization.CultureInfo.InvariantCulture) + " device=" + profile.ForceFeedbackDeviceInstance + " status=" + forceFeedbackStatus.Text + "\n";
+                    string line = DateTime.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture) + " output=" + profile.ForceFeedbackOutputEnabled + " model=" + profile.ForceFeedbackEnabled + " strength=" + profile.ForceFeedbackStrength + " focused=" + GameFocused() + " inputActive=" + inputActive + " sampleFresh=" + forceSampleFresh + " torque=" + forceTorque.ToString("F6", System.Globalization.CultureInfo.InvariantCulture) + " device=" + profile.ForceFeedbackDeviceInstance + " status=" + forceFeedbackStatus.Text + "\n";
                     try { Bridge.Write(Path.Combine(root, "ffb-device-status.txt"), line); } catch (IOException) { }
                     lastForceStatus = forceFeedbackStatus.Text;
                     forceStatusRefresh.Restart();
                 }
                 // Presses count only on a rising edge while live. The held state is tracked
                 // regardless, so a button already held when the game gains focus is not counted.
-                if (focused && engineRaw && !engineHeld) enginePresses++;
+                if (inputActive && engineRaw && !engineHeld) enginePresses++;
                 engineHeld = engineRaw;
                 for (int i = 0; i < actionRows.Count; i++)
                 {
                     bool down = (actionMask & (1 << i)) != 0;
                     // Same rising-edge rule as the engine button. The counts only grow for the
                     // life of the session.
-                    if (focused && down && !actionWasDown[i]) actionCounts[i]++;
+                    if (inputActive && down && !actionWasDown[i]) actionCounts[i]++;
                     actionWasDown[i] = down;
                 }
                 // When not live, every output is zeroed, including the -1 markers for missing
                 // handbrake and clutch.
-                if (!focused) System.Array.Clear(output, 0, output.Length);
+                if (!inputActive) System.Array.Clear(output, 0, output.Length);
                 // Half of the visual span per side. A position of 1.0 with 900 degrees gives 450.
                 double visualDegrees = rows[0].Raw.HasValue ? profile.Steering.VisualPosition(rows[0].Raw.Value) * profile.VisualWheelDegrees / 2.0 : 0;
                 try
                 {
                     Bridge.Write(Path.Combine(root, "input.txt"),
-                        Bridge.Line(session, ++sequence, focused, output, enginePresses, gear, mask, profile.RealisticShifting && !string.IsNullOrEmpty(profile.Clutch.DeviceKey), profile.DrivingFov, focused ? actionMask : 0, actionCounts, profile.VisualWheelDegrees, visualDegrees, profile.ForceFeedbackEnabled, profile.ForceFeedbackStrength));
+                        Bridge.Line(session, ++sequence, inputActive, output, enginePresses, gear, mask, profile.RealisticShifting && !string.IsNullOrEmpty(profile.Clutch.DeviceKey), profile.DrivingFov, inputActive ? actionMask : 0, actionCounts, profile.VisualWheelDegrees, visualDegrees, profile.ForceFeedbackEnabled, profile.ForceFeedbackStrength));
                     // The failure count is consecutive. About 20 ticks, roughly 320 ms at 16 ms,
                     // trigger the busy message below.
                     writeFailures = 0;
                 }
                 catch (IOException) { writeFailures++; }
-                status.Text = !active ? "No usable controls — " + string.Join("; ", warnings) : (focused ? "Driving input ACTIVE | gear=" + gear : (enabled.Checked ? "Armed — switch to RV There Yet to drive." : "Ready — check Enable driving input."));
+                status.Text = !active ? "No usable controls — " + string.Join("; ", warnings) : (inputActive ? "Driving input ACTIVE | gear=" + gear : (enabled.Checked ? "Armed — switch to RV There Yet to drive." : "Ready — check Enable driving input."));
                 if (active && warnings.Count > 0) status.Text += " | " + string.Join("; ", warnings);
                 // Whole seconds are left, by integer division. 2500 ms elapsed shows 6s.
                 if (capture != null) status.Text = "CALIBRATING: " + (capture.Row.Steering ? "Turn fully left, fully right, then center." : "Fully press and release ONLY this pedal.") + " " + Math.Max(0L, 8 - capture.Clock.ElapsedMilliseconds / 1000) + "s remaining";
