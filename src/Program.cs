@@ -169,19 +169,14 @@ static class Tests {
         exact.Deadzone=0.2; double position=exact.Normalize(16384,true), visual=exact.VisualPosition(16384), degrees=visual*900/2;
         // The repeated call must match, so Normalize must not keep state between calls.
         Equal(0.500015259254738, visual); Equal(225.00686666, degrees); Equal(position, exact.Normalize(16384,true));
-        int[] d1=new int[2]{0,10}, m1=new int[2]{1023,11}, c1=new int[2]{512,10};
-        if (Calibration.ChooseAxis(d1,m1,c1,true)!=0) throw new Exception("10-bit steering rejected");
-        int[] d2=new int[1]{0}, m2=new int[1]{255}, c2=new int[1]{128};
-        if (Calibration.ChooseAxis(d2,m2,c2,true)!=0) throw new Exception("8-bit steering rejected");
-        int[] o1=new int[1], om1=new int[1]{1023}, oc1=new int[1];
+        if (Calibration.ChooseAxis(new[]{0,10},new[]{1023,11},new[]{512,10},true)!=0) throw new Exception("10-bit steering rejected");
+        if (Calibration.ChooseAxis(new[]{0},new[]{255},new[]{128},true)!=0) throw new Exception("8-bit steering rejected");
         // An axis that only moves to one side of its center cannot serve as steering.
-        if (Calibration.ChooseAxis(o1,om1,oc1,true)!=-1) throw new Exception("One-sided steering accepted");
-        int[] o2=new int[1]{100}, om2=new int[1]{104}, oc2=new int[1]{102};
+        if (Calibration.ChooseAxis(new[]{0},new[]{1023},new[]{0},true)!=-1) throw new Exception("One-sided steering accepted");
         // A spread of 4 counts is treated as noise, not movement.
-        if (Calibration.ChooseAxis(o2,om2,oc2,true)!=-1) throw new Exception("Noise accepted as steering");
-        int[] p1=new int[1], pm1=new int[1]{255}, pc1=new int[1]{255};
+        if (Calibration.ChooseAxis(new[]{100},new[]{104},new[]{102},true)!=-1) throw new Exception("Noise accepted as steering");
         // A pedal resting at its top value must still be accepted when not centered.
-        if (Calibration.ChooseAxis(p1,pm1,pc1,false)!=0) throw new Exception("Reversed low-resolution pedal rejected");
+        if (Calibration.ChooseAxis(new[]{0},new[]{255},new[]{255},false)!=0) throw new Exception("Reversed low-resolution pedal rejected");
         Binding pattern=new Binding{PositionPattern=true,PatternAxes=new[]{-32768,-32768},PatternTolerance=new[]{4,4},PatternButtons=new[]{7}};
         if (!GearPattern.Matches(pattern,new[]{-32768,-32768},new[]{7},new[]{7,8},null)) throw new Exception("Position pattern rejected");
         // A matching button is not enough. Each axis must also be within its tolerance.

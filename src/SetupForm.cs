@@ -775,7 +775,6 @@ namespace RVWheel
                 devices.Update();
                 int mask = 0;
                 bool criticalAttached = false;
-                bool activity = false;
                 double[] output = new double[5];
                 List<string> warnings = new List<string>();
                 bool engineRaw = false;
