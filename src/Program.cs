@@ -261,9 +261,9 @@ static class DirectInputProbe {
                         return 1;
                     };
                     var enumEffects=(EnumEffectsFn)Marshal.GetDelegateForFunctionPointer(Method(device,19),typeof(EnumEffectsFn));
-                    // Flag 1 asks only for constant-force effects. Returning 1 from a callback
+                    // The filter asks only for constant-force effects. Returning 1 from a callback
                     // tells DirectInput to continue.
-                    int er=enumEffects(device,effectCallback,IntPtr.Zero,0x00000001);
+                    int er=enumEffects(device,effectCallback,IntPtr.Zero,ConstantForceEffect);
                     // The native side calls back through a thunk for this delegate. Keeping it
                     // reachable until the call returns stops the collector from freeing it
                     // mid-enumeration.
@@ -327,7 +327,7 @@ static class DirectInputProbe {
                         return 1;
                     };
                     var enumEffects=(EnumEffectsFn)Marshal.GetDelegateForFunctionPointer(Method(device,19),typeof(EnumEffectsFn));
-                    int er=enumEffects(device,effectCallback,IntPtr.Zero,0x00000001);
+                    int er=enumEffects(device,effectCallback,IntPtr.Zero,ConstantForceEffect);
                     GC.KeepAlive(effectCallback);
                     result.Add("Product "+product+" | instance "+instance+" | DirectInput FFB: "
                         +(ffb?"reported":"not reported")

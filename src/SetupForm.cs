@@ -242,7 +242,7 @@ namespace RVWheel
             gears.Controls.Add(gearCaptureProgress);
             // The row index is the gear number sent to the game. Neutral must stay at index 2.
             string[] gearNames = { "Park", "Reverse", "Neutral", "Gear 1", "Gear 2", "Gear 3", "Gear 4", "Gear 5" };
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < gearNames.Length; i++)
             {
                 profile.Gears[i].IsButton = true;
                 AxisRow row = CreateRow(gearNames[i], profile.Gears[i], false, true);
