@@ -473,7 +473,7 @@ namespace RVWheel
             // Device state is refreshed before the start snapshot that later serves as center and
             // released position.
             devices.Update();
-            int[] start = Enumerable.Range(0, device.Axes).Select(i => (int)SDL.SDL_JoystickGetAxis(device.Handle, i)).ToArray();
+            int[] start = Axes(device);
             capture = new CaptureState { Row = row, DeviceKey = device.Key, Start = start, Low = (int[])start.Clone(), High = (int[])start.Clone() };
         }
 
@@ -894,7 +894,7 @@ namespace RVWheel
                 if (positionCapture != null) positionCapture.Row.Live.Text = "CAPTURING " + positionCapture.Row.Name + " — hold position; axes=" + string.Join(",", Axes(devices.Resolve(positionCapture.Key)));
                 // Overrides every other status text while writes keep failing.
                 if (writeFailures >= 20) status.Text = "Input transport busy — retrying. The game will release stale input.";
-                buttons.Text = "Pressed buttons: " + string.Join(" | ", devices.Items.Select(d => d.Name + ": " + string.Join(",", Enumerable.Range(0, d.Buttons).Where(b => SDL.SDL_JoystickGetButton(d.Handle, b) != 0))));
+                buttons.Text = "Pressed buttons: " + string.Join(" | ", devices.Items.Select(d => d.Name + ": " + string.Join(",", DownButtons(d))));
             }
             catch (Exception ex)
             {
